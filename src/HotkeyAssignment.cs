@@ -184,7 +184,7 @@ namespace ValvaRio
                 GlobalHotkey hk = hotkeys[currentMouseOverRow];
                 // An empty binding is only unregistered and not stored again; its database entry
                 // was already deleted when editing began.
-                if (hk.GetKey() != Keys.None || hk.IsJoystickButton())
+                if (hk.GetKey() != (int)Keys.None || hk.IsJoystickButton())
                 {
                     // A keyboard binding is dropped first so the next Register does not add it
                     // twice.
@@ -193,12 +193,15 @@ namespace ValvaRio
                         hk.Unregister();
                     }
                     hk.Register();
-                    MainDialog.Instance.UpdateHotkey(hk);
                 }
                 else
                 {
                     hk.Unregister();
                 }
+                // Every row is written, so a cleared binding and one taken from another row stay
+                // that way after the dialog closes.
+                foreach (GlobalHotkey row in hotkeys)
+                    MainDialog.Instance.UpdateHotkey(row);
                 dgvKeydefs.Refresh();
                 // Called on both save and cancel, the two exits from edit mode, which began by
                 // stopping MainDialog's joystickTimer.

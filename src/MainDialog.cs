@@ -350,6 +350,12 @@ namespace ValvaRio
                     if (simconnect != null)
                         simconnect.ReceiveMessage();
                 }
+                else if (m.Msg == HotkeyConstants.WM_HOTKEY_MSG_ID)
+                {
+                    foreach (GlobalHotkey ghk in hotkeys.ToList())
+                        if (ghk.IsPressed(m.LParam.ToInt32()))
+                            CallKeyAction(ghk.hkaction);
+                }
                 else
                     base.DefWndProc(ref m);
             }
@@ -382,7 +388,7 @@ namespace ValvaRio
                     // USER_DATASTRUCT.
                     initDataRequest();
                     UpdateHotkeys();
-                    simconnect.RequestDataOnSimObject(DATA_REQUESTS.USER_DATA_LOOP, DEFINITIONS.USER_DATASTRUCT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.ONCE, 0, 0, 0, 0);
+                    simconnect.RequestDataOnSimObject(DATA_REQUESTS.USER_DATA_LOOP, DEFINITIONS.USER_DATASTRUCT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.VISUAL_FRAME, 0, 0, 0, 0);
                     lastAiUpdate = DateTime.Now;
                     SelectionWindowOpen = true;
                     opState = OP_STATE.SELECT_AIRCRAFT;
@@ -1842,6 +1848,11 @@ namespace ValvaRio
             FakeEvent(MENU_EVENTS.MENU_SWITCH_TO_TUG);
         }
 
+        private void bAttach_Click(object sender, EventArgs e)
+        {
+            FakeEvent(MENU_EVENTS.MENU_ATTACH_TO_TUG_NOW);
+        }
+
         private void cbStatusBox_Click(object sender, EventArgs e)
         {
             ValvaRio.Properties.Settings.Default.ShowMessageBox = cbStatusBox.Checked;
@@ -1938,6 +1949,7 @@ namespace ValvaRio
                         if (aj.activeButton == button)
                         {
                             aj.activeButton = -1;
+                            jostickActionInProgress = false;
                             return;
                         }
                     }
@@ -1965,6 +1977,7 @@ namespace ValvaRio
                         if (aj.activeButton == aj.ghk.GetJoystickPovDirection())
                         {
                             aj.activeButton = -1;
+                            jostickActionInProgress = false;
                             return;
                         }
                     }
@@ -2029,6 +2042,9 @@ namespace ValvaRio
         public void UpdateHotkey(GlobalHotkey hks)
         {
             HotkeyConfig existing = hks.GetConfig();
+            // Save puts back the hotkey that Modify took out of the list.
+            if (!hotkeys.Contains(hks))
+                hotkeys.Add(hks);
             foreach (GlobalHotkey hk in hotkeys)
             {
                 if (hk.hkaction.Equals(hks.hkaction))
@@ -2195,6 +2211,7 @@ namespace ValvaRio
             this.bAttach.TabIndex = 7;
             this.bAttach.Text = "Set attachment point";
             this.bAttach.UseVisualStyleBackColor = true;
+            this.bAttach.Click += new System.EventHandler(this.bAttach_Click);
             // 
             // cbStatusBox
             // 

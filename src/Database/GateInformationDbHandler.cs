@@ -1,0 +1,65 @@
+using System;
+using System.Data.SQLite;
+
+namespace ValvaRio.Database
+{
+	/// <summary>
+	/// The airports table of LTD_AP_DB.sqlite, one row an ICAO.
+	/// </summary>
+	public class GateInformationDbHandler : SQLiteDbHandler
+	{
+		public GateInformationDbHandler(SQLiteConnection dbConnection) : base(dbConnection)
+		{
+			ExectueNonQuery("CREATE TABLE IF NOT EXISTS airports (icao TEXT PRIMARY KEY, latitude REAL, longitude REAL, altitude REAL)");
+		}
+
+		private SQLiteCommand Command(String sql, string icao)
+		{
+			var command = new SQLiteCommand(sql, m_dbConnection);
+			command.Parameters.AddWithValue("@icao", icao);
+			return command;
+		}
+
+		public int GetNumberOfAirports()
+		{
+			return Convert.ToInt32(new SQLiteCommand("SELECT COUNT(*) FROM airports", m_dbConnection).ExecuteScalar());
+		}
+
+		public void ClearDatabase()
+		{
+			ExectueNonQuery("DELETE FROM airports");
+		}
+
+		public void AddAirport(AirportInformation airport)
+		{
+			var command = Command("INSERT OR REPLACE INTO airports (icao, latitude, longitude, altitude) VALUES (@icao, @latitude, @longitude, @altitude)", airport.icao);
+			command.Parameters.AddWithValue("@latitude", airport.latitude);
+			command.Parameters.AddWithValue("@longitude", airport.longitude);
+			command.Parameters.AddWithValue("@altitude", airport.altitude);
+			command.ExecuteNonQuery();
+		}
+
+		public void DeleteAirport(string icao)
+		{
+			Command("DELETE FROM airports WHERE icao = @icao", icao).ExecuteNonQuery();
+		}
+
+		/// <summary>
+		/// Null when the ICAO is not in the table.
+		/// </summary>
+		public AirportInformation GetAirport(string icao)
+		{
+			using (SQLiteDataReader reader = Command("SELECT * FROM airports WHERE icao = @icao", icao).ExecuteReader())
+			{
+				if (!reader.Read())
+					return null;
+				AirportInformation airport = new AirportInformation();
+				airport.icao = getStringField(reader, "icao");
+				airport.latitude = getDoubleField(reader, "latitude");
+				airport.longitude = getDoubleField(reader, "longitude");
+				airport.altitude = getDoubleField(reader, "altitude");
+				return airport;
+			}
+		}
+	}
+}
