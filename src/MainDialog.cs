@@ -1715,6 +1715,7 @@ namespace ValvaRio
                                             rec.altitude = Math.Round(record.altitude);
                                             rec.icao = record.icao;
                                             profile.gateinfo.AddAirport(rec);
+                                            uniqueAirports.Add(record.icao, record);
 
                                             cnt++;
                                             // The transaction is committed every 498 airports,

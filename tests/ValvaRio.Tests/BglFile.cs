@@ -25,7 +25,7 @@ namespace ValvaRio.Tests
         {
             var data = new MemoryStream();
             var w = new BinaryWriter(data);
-            w.Write((ushort)0x0003); w.Write(8u); w.Write(0u); // a record of another type
+            w.Write((ushort)0x0003); w.Write(10u); w.Write(0u); // a record of another type
             foreach (Airport a in airports)
             {
                 w.Write(a.Type); w.Write(0x2Cu); w.Write(a.Runways); w.Write(new byte[5]);

@@ -73,7 +73,7 @@ namespace ValvaRio.Tests
             File.WriteAllText(Path.Combine(Root, "package", "add-on.xml"), "<SimBase.Document Type=\"AddOnXml\" version=\"4,0\" id=\"add-on\"><AddOn.Component><Category>Scenery</Category><Path>airports</Path></AddOn.Component></SimBase.Document>");
             Directory.CreateDirectory(SceneryCfgFolder);
             File.WriteAllText(Path.Combine(SceneryCfgFolder, "scenery.cfg"),
-                "[Area.001]\nTitle=World\nLocal=Scenery\\World\nLayer=1\nActive=TRUE\n\n[Area.002]\nTitle=Off\nLocal=Scenery\\Off\nLayer=2\nActive=FALSE\n");
+                "[Area.001]\nTitle=World\nLocal=Scenery/World\nLayer=1\nActive=TRUE\n\n[Area.002]\nTitle=Off\nLocal=Scenery/Off\nLayer=2\nActive=FALSE\n");
             Directory.CreateDirectory(Path.Combine(Root, "config", "Lockheed Martin", "Prepar3D v4"));
             File.WriteAllText(Path.Combine(Root, "config", "Lockheed Martin", "Prepar3D v4", "add-ons.cfg"),
                 "[Package.0]\nPATH=" + Path.Combine(Root, "package") + "\nTITLE=Airports\nACTIVE=TRUE\n");
@@ -176,6 +176,8 @@ namespace ValvaRio.Tests
                 Prepare();
             if (Main == null || Main.IsDisposed)
                 Start();
+            // A tow bar whose id has not arrived yet would arrive after the release.
+            Until(() => Get("currentPush") == null || (uint)Get("attachedTowBarId") != 0, "tow bar of the last selection");
             Ui(() =>
             {
                 SetField("pushReleased", false);
@@ -184,13 +186,79 @@ namespace ValvaRio.Tests
                 SetField("errFp", null);
                 SetField("directionReversed", false);
                 ((System.Collections.IDictionary)Get("availablePushes")).Clear();
+                ((System.Collections.IList)Get("pusaList")).Clear();
+                SetField("userPbOffsetZ", 14.94);
+                ((CheckBox)Control("cbStatusBox")).Checked = ((CheckBox)Control("cbImmediate")).Checked = false;
+                Settings["ShowMessageBox"] = Settings["IncludeImmediate"] = false;
                 File.Delete(Definitions.Instance.hotkeyConfigFile);
                 Definitions.Instance.ReadXML();
+                // Every registration takes a new simulator event id, and only a hundred are handled.
+                Main.currentHotKeyEvent = MainDialog.INPUT_EVENTS.HOTKEY_EVENT_BASE;
                 Call("UpdateHotkeys");
                 return 0;
             });
             DefaultWorld();
-            Until(() => List().StartsWith("Press key to select aircraft"), "aircraft list");
+            Until(() => List().StartsWith("Press key to select aircraft") && ((System.Collections.ICollection)Get("pusaList")).Count == 2, "aircraft list");
+        }
+
+        /// <summary>
+        /// Posts a window message to the main window, as Windows does for a hotkey.
+        /// </summary>
+        public static void Post(int message, int lParam)
+        {
+            Assembly forms = typeof(Form).Assembly;
+            Type msg = forms.GetType("System.Windows.Forms.Msg");
+            forms.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null)
+                .Invoke(null, new object[] { Ui(() => Main.Handle), Enum.ToObject(msg, message), IntPtr.Zero, new IntPtr(lParam) });
+        }
+
+        public static void Joystick(string buttons, int hat)
+        {
+            File.WriteAllText(Joysticks, "Pad|6f1d2b61-d5a0-11cf-bfc7-444553540000|1|" + buttons + "|" + hat + "\n");
+        }
+
+        public static System.Configuration.ApplicationSettingsBase Settings
+        {
+            get { return (System.Configuration.ApplicationSettingsBase)typeof(MainDialog).Assembly.GetType("ValvaRio.Properties.Settings").GetProperty("Default").GetValue(null); }
+        }
+
+        public static void Click(Control control)
+        {
+            Main.BeginInvoke((Action)(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty })));
+        }
+
+        /// <summary>
+        /// Selects the first listed aircraft with the default simulator key 1.
+        /// </summary>
+        public static void Select()
+        {
+            Press("D1");
+            Until(() => List().Contains("1 - Warp"), "warp choice");
+            Until(() => (uint)Get("attachedTowBarId") != 0, "tow bar");
+        }
+
+        /// <summary>
+        /// Selects, warps and confirms the tow bar.
+        /// </summary>
+        public static void ToTowBar()
+        {
+            Select();
+            Press("D1");
+            Press("D5");
+            Until(() => List().Contains("Drive up to the tow bar"), "tow bar view");
+        }
+
+        /// <summary>
+        /// Drives the tug onto the tow bar, 3 cm short.
+        /// </summary>
+        public static void HookUp()
+        {
+            var push = (PushedAircraft)Get("currentPush");
+            var hitch = (GeoLocation)Get("userTowbarAttachPoint");
+            var tug = (GeoLocation)Get("userPosition");
+            Objects[1]["PLANE LONGITUDE"] = F(push.TowBarPoint.Longitude);
+            Set(1, "PLANE LATITUDE", tug.Latitude + push.TowBarPoint.Latitude - hitch.Latitude - 0.03 / 111199.8);
+            Until(() => List().Contains("WAIT FOR PUSHBACK CLEARANCE"), "connection");
         }
 
         public static T Ui<T>(Func<T> action) { return (T)Main.Invoke(action); }
@@ -236,7 +304,7 @@ namespace ValvaRio.Tests
             while (!condition())
             {
                 if (DateTime.Now > deadline)
-                    throw new TimeoutException("waited for " + what + "; list:\n" + (Main != null && !Main.IsDisposed ? List() : "") + "\noutput:\n" + Tail());
+                    throw new TimeoutException("waited for " + what + "; state " + string.Join(" ", new[] { "opState", "SelectionWindowOpen", "WarpWindowOpen", "attachedTowBarId", "currentPush" }.Select(f => f + "=" + Get(f))) + " disposed " + Main.IsDisposed + "; list:\n" + (Main != null && !Main.IsDisposed ? List() : "") + "\noutput:\n" + Tail());
                 Thread.Sleep(50);
             }
         }
