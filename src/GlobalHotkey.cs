@@ -48,6 +48,7 @@ namespace ValvaRio
         private int oldjoystickButton;
         private int oldjoystickPovControl;
         private int oldjoystickPovDirection;
+        private bool oldisSimKey;
         public bool isSimKey;
         public MainDialog.INPUT_EVENTS attachedEvent;
 
@@ -109,6 +110,7 @@ namespace ValvaRio
         {
             // when clearing we also clear the sim key setting, as we want users to set the
             // hotkey explicitly if a sim key has been assigned
+            oldisSimKey = isSimKey;
             isSimKey = false;
 
             oldmodifier = modifier;
@@ -166,6 +168,7 @@ namespace ValvaRio
             joystickButton = oldjoystickButton;
             joystickPovControl = oldjoystickPovControl;
             joystickPovDirection = oldjoystickPovDirection;
+            isSimKey = oldisSimKey;
         }
 
         public string Assigned

@@ -12,7 +12,7 @@ namespace SharpDX.DirectInput
 {
     public enum DeviceType { Mouse, Keyboard, Joystick }
 
-    public enum DeviceEnumerationFlags { AllDevices, AttachedOnly }
+    public enum DeviceEnumerationFlags { AttachedOnly }
 
     public class DeviceInstance
     {

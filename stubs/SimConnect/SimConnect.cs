@@ -143,7 +143,7 @@ namespace LockheedMartin.Prepar3D.SimConnect
             DateTime now = DateTime.Now;
             foreach (var r in requests)
             {
-                bool due = r.Value.period == SIMCONNECT_PERIOD.VISUAL_FRAME || r.Value.period == SIMCONNECT_PERIOD.SIM_FRAME
+                bool due = r.Value.period == SIMCONNECT_PERIOD.VISUAL_FRAME
                     || (r.Value.period == SIMCONNECT_PERIOD.SECOND && (now - r.Value.last).TotalSeconds >= 1);
                 if (due && !r.Value.pending)
                     SendData(r.Key, r.Value);

@@ -5,15 +5,15 @@ using System;
 namespace LockheedMartin.Prepar3D.SimConnect
 {
     public enum SIMCONNECT_DATATYPE { INT32, INT64, FLOAT64, STRING64, STRING128, STRING256, WAYPOINT }
-    public enum SIMCONNECT_PERIOD { NEVER, ONCE, VISUAL_FRAME, SIM_FRAME, SECOND }
-    public enum SIMCONNECT_SIMOBJECT_TYPE { USER, ALL, AIRCRAFT }
+    public enum SIMCONNECT_PERIOD { NEVER, ONCE, VISUAL_FRAME, SECOND }
+    public enum SIMCONNECT_SIMOBJECT_TYPE { AIRCRAFT }
     public enum SIMCONNECT_DATA_SET_FLAG { DEFAULT }
     public enum SIMCONNECT_TEXT_TYPE { SCROLL_GREEN, MESSAGE_WINDOW }
-    public enum SIMCONNECT_EXCEPTION : uint { NONE, LOAD_FLIGHTPLAN_FAILED = 24 }
+    public enum SIMCONNECT_EXCEPTION : uint { LOAD_FLIGHTPLAN_FAILED = 24 }
 
     public struct SIMCONNECT_DATA_XYZ { public double x; public double y; public double z; }
     public struct SIMCONNECT_DATA_PBH { public double Pitch; public double Bank; public double Heading; }
-    public struct SIMCONNECT_DATA_LATLONALT { public double Latitude; public double Longitude; public double Altitude; }
+    public struct SIMCONNECT_DATA_LATLONALT { }
     public struct SIMCONNECT_DATA_INITPOSITION
     {
         public double Latitude;
