@@ -25,7 +25,7 @@ namespace ValvaRio.Tests
         public static readonly string Install = Path.Combine(Root, "Prepar3D v4");
         public static readonly string SceneryCfgFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lockheed Martin", "Prepar3D v4");
         public static string ConfigDir;
-        static readonly StringWriter output = new StringWriter();
+        static readonly Capture output = new Capture();
         public static string MessageBoxText;
         public static bool ButtonsDisabledBeforeConnect;
         public static MainDialog Main;
@@ -46,7 +46,7 @@ namespace ValvaRio.Tests
             File.WriteAllText(Path.Combine(ConfigDir, "left.hdf"), "");
             File.WriteAllText(Joysticks, "Pad|6f1d2b61-d5a0-11cf-bfc7-444553540000|1||-1\n");
             WriteInstallation();
-            Console.SetOut(TextWriter.Synchronized(output));
+            Console.SetOut(output);
         }
 
         /// <summary>
@@ -191,6 +191,8 @@ namespace ValvaRio.Tests
                 ((CheckBox)Control("cbStatusBox")).Checked = ((CheckBox)Control("cbImmediate")).Checked = false;
                 Settings["ShowMessageBox"] = Settings["IncludeImmediate"] = false;
                 File.Delete(Definitions.Instance.hotkeyConfigFile);
+                foreach (string plan in Directory.GetFiles(ConfigDir, "*.pln"))
+                    File.Delete(plan);
                 Definitions.Instance.ReadXML();
                 // Every registration takes a new simulator event id, and only a hundred are handled.
                 Main.currentHotKeyEvent = MainDialog.INPUT_EVENTS.HOTKEY_EVENT_BASE;
@@ -285,7 +287,20 @@ namespace ValvaRio.Tests
             return Ui(() => string.Join("\n", ((ListBox)Control("lbOutput")).Items.Cast<object>()));
         }
 
-        public static string Output() { lock (output) return output.ToString(); }
+        public static string Output() { return output.ToString(); }
+
+        /// <summary>
+        /// Standard output, written by the UI thread and the simulator's frames at once.
+        /// </summary>
+        class Capture : TextWriter
+        {
+            readonly System.Text.StringBuilder text = new System.Text.StringBuilder();
+            public override System.Text.Encoding Encoding { get { return System.Text.Encoding.UTF8; } }
+            public override void Write(char value) { lock (text) text.Append(value); }
+            public override void Write(string value) { lock (text) text.Append(value); }
+            public override void WriteLine(string value) { lock (text) text.Append(value).Append('\n'); }
+            public override string ToString() { lock (text) return text.ToString(); }
+        }
 
         public static int Count(string text)
         {
