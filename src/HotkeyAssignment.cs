@@ -182,8 +182,8 @@ namespace ValvaRio
 
                 // The row last clicked is committed, not necessarily the selected cell.
                 GlobalHotkey hk = hotkeys[currentMouseOverRow];
-                // An empty binding is only unregistered and not stored again; its database entry
-                // was already deleted when editing began.
+                // An empty binding is only unregistered here; the loop below stores it like every
+                // other row.
                 if (hk.GetKey() != (int)Keys.None || hk.IsJoystickButton())
                 {
                     // A keyboard binding is dropped first so the next Register does not add it

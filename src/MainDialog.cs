@@ -1276,10 +1276,11 @@ namespace ValvaRio
                         }
                         break;
                     case (uint)INPUT_EVENTS.SELECT_ITEM_5:
-                        // Key 5 depends on state. In ATTACH_TOWBAR it confirms the bar position
-                        // and opens the tow bar camera. In PUSHBACK it moves the bar onto the tug
-                        // and enters WAVE_OFF. Otherwise it releases.
-                        if (opState == OP_STATE.ATTACH_TOWBAR && currentPush != null)// tow bar positioned properly
+                        // Key 5 depends on state. In ATTACH_TOWBAR, once the warp choice is made, it
+                        // confirms the bar position and opens the tow bar camera. In PUSHBACK it moves
+                        // the bar onto the tug and enters WAVE_OFF. Otherwise, the warp choice included,
+                        // it releases.
+                        if (opState == OP_STATE.ATTACH_TOWBAR && currentPush != null && !WarpWindowOpen)// tow bar positioned properly
                         {
                             opState = OP_STATE.ATTACH_TUG;
                             simconnect.OpenView("Tow bar", "Tow bar");
@@ -2037,8 +2038,8 @@ namespace ValvaRio
         }
         #region Hotkeys
         /// <summary>
-        /// Replaces the profile entry for the action only when a registered hotkey already has that
-        /// action, then writes the profile either way.
+        /// Puts the hotkey back into the list if Modify took it out, replaces the profile entry for
+        /// its action and writes the profile.
         /// </summary>
         public void UpdateHotkey(GlobalHotkey hks)
         {

@@ -90,8 +90,13 @@ namespace ValvaRio.Tests
         }
 
         [Fact]
-        public void TowBar_DriveKeepsTugWrongWayFailsAndBreakReleases()
+        public void TowBar_ResetInWarpChoiceDriveKeepsTugWrongWayFailsAndBreakReleases()
         {
+            Sim.Select();
+            uint bar = (uint)Sim.Get("attachedTowBarId");
+            Sim.Press("D5");
+            Sim.Until(() => Sim.List().StartsWith("Press key to select aircraft") && Sim.Output().Contains("AIRemoveObject " + bar), "reset");
+            Sim.Until(() => ((System.Collections.ICollection)Sim.Get("pusaList")).Count == 2, "aircraft list");
             Sim.Select();
             int moves = Sim.Count("SetDataOnSimObject 0 Plane Latitude");
             Sim.Press("D2");
