@@ -166,9 +166,8 @@ namespace ValvaRio
 			hotkeyConfigs = null;
 			if( File.Exists(hotkeyConfigFile) ) {
 				XmlSerializer szer = new XmlSerializer(typeof(HotkeyDatabase));
-				StreamReader reader = new StreamReader(hotkeyConfigFile);
-				hotkeyConfigs = (HotkeyDatabase) szer.Deserialize(reader);
-				reader.Close();
+				using (StreamReader reader = new StreamReader(hotkeyConfigFile))
+					hotkeyConfigs = (HotkeyDatabase) szer.Deserialize(reader);
 			} 
 			if( hotkeyConfigs == null ) {
 				hotkeyConfigs = new HotkeyDatabase();

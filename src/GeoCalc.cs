@@ -167,11 +167,11 @@ namespace ValvaRio
             }
             mod += levelMult;
             levelMult += 0.01;
-            // This band does not return, so the next full band is added afterwards before
-            // returning at the end.
+            // Each band returns once it holds the altitude, so no higher band is added.
             if (altitudeFeet > 5000 && altitudeFeet <= 10000)
             {
                 mod += ((levelMult / 5.0) * ((altitudeFeet - 5000) / 1000));
+                return groundSpeed / mod;
             }
             mod += levelMult;
             levelMult += 0.01;
@@ -249,12 +249,12 @@ namespace ValvaRio
 
         /// <summary>
         /// Spherical law of cosines giving statute miles (degrees * 60 * 1.1515) and then feet;
-        /// Acos is sensitive to rounding at very short distances.
+        /// Acos is sensitive to rounding at very short distances, so its argument is capped at 1.
         /// </summary>
         public static double distanceFeet(double lat1, double lon1, double lat2, double lon2)
         {
             var theta = lon1 - lon2;
-            var distance = Math.Acos(Math.Sin(DegreesToRadians(lat1)) * Math.Sin(DegreesToRadians(lat2)) + Math.Cos(DegreesToRadians(lat1)) * Math.Cos(DegreesToRadians(lat2)) * Math.Cos(DegreesToRadians(theta)));
+            var distance = Math.Acos(Math.Min(1.0, Math.Sin(DegreesToRadians(lat1)) * Math.Sin(DegreesToRadians(lat2)) + Math.Cos(DegreesToRadians(lat1)) * Math.Cos(DegreesToRadians(lat2)) * Math.Cos(DegreesToRadians(theta))));
             return RadiansToDegrees(distance) * 60 * 1.1515 * 5280;
         }
         public static double degreeBearing(GeoLocation loc1, GeoLocation loc2)

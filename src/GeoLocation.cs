@@ -54,7 +54,7 @@ namespace ValvaRio
 
         public GeoLocation clone()
         {
-            return new GeoLocation(Title, Latitude, Longitude, Altitude, Pitch, Bank, Heading, Speed, Wingspan, OnGround, ParkingBrakeOn);
+            return new GeoLocation(Title, Latitude, Longitude, Altitude, Pitch, Bank, Heading, Speed, Wingspan, OnGround, ParkingBrakeOn) { Name = Name };
         }
     }
 }

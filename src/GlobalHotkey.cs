@@ -77,9 +77,8 @@ namespace ValvaRio
 
         public void SetModifier(int modifier)
         {
-            // Setting a keyboard key drops any joystick button assignment; a POV-only assignment
-            // is kept, because only joystickButton is checked.
-            if (joystickButton >= 0)
+            // Setting a keyboard key drops any joystick button or POV assignment.
+            if (IsJoystickButton())
             {
                 joystickGuid = System.Guid.Empty;
                 joystickButton = -1;
@@ -92,7 +91,7 @@ namespace ValvaRio
 
         public void SetKey(Keys key)
         {
-            if (joystickButton >= 0)
+            if (IsJoystickButton())
             {
                 joystickGuid = System.Guid.Empty;
                 joystickButton = -1;
@@ -111,7 +110,6 @@ namespace ValvaRio
             // when clearing we also clear the sim key setting, as we want users to set the
             // hotkey explicitly if a sim key has been assigned
             oldisSimKey = isSimKey;
-            isSimKey = false;
 
             oldmodifier = modifier;
             oldkey = key;
@@ -121,6 +119,8 @@ namespace ValvaRio
             oldjoystickPovControl = joystickPovControl;
             oldjoystickPovDirection = joystickPovDirection;
             Unregister();
+            // Cleared only after Unregister, which removes a sim key's input event.
+            isSimKey = false;
             modifier = 0;
             key = 0;
             joystickGuid = System.Guid.Empty;
@@ -130,8 +130,8 @@ namespace ValvaRio
         }
 
         /// <summary>
-        /// A joystick assignment removes the keyboard key and modifier; the POV fields are left as
-        /// they were.
+        /// A joystick assignment removes the keyboard key and modifier; a button assignment also
+        /// removes the POV direction, and a POV assignment the button.
         /// </summary>
         public void SetJoystick(System.Guid guid, string joyName, int buttonIndex)
         {
@@ -140,6 +140,8 @@ namespace ValvaRio
             joystickGuid = guid;
             joystickName = joyName;
             joystickButton = buttonIndex;
+            joystickPovControl = -1;
+            joystickPovDirection = -1;
         }
 
         public void SetJoystick(System.Guid guid, string joyName, int povIndex, int povDirection)
@@ -148,6 +150,7 @@ namespace ValvaRio
             key = 0;
             joystickGuid = guid;
             joystickName = joyName;
+            joystickButton = -1;
             joystickPovControl = povIndex;
             joystickPovDirection = povDirection;
         }
@@ -185,8 +188,8 @@ namespace ValvaRio
                     return this.joystickName + " POV <" + this.joystickPovControl + "> DIR <" + this.joystickPovDirection + ">";
                 }
                 string mod = "";
-                // Modifier bits as in HotkeyConstants; combinations not listed, such as CTRL+ALT
-                // (3), show the key with no modifier.
+                // Modifier bits as in HotkeyConstants; combinations not listed, such as three
+                // modifiers, show the key with no modifier.
                 switch (this.modifier)
                 {
                     case 0:
@@ -205,6 +208,12 @@ namespace ValvaRio
                         mod = "SHIFT ALT "; break;
                     case 12:
                         mod = "SHIFT WIN "; break;
+                    case 3:
+                        mod = "CTRL ALT "; break;
+                    case 9:
+                        mod = "ALT WIN "; break;
+                    case 10:
+                        mod = "CTRL WIN "; break;
                     default:
                         break;
                 }

@@ -122,6 +122,11 @@ namespace ValvaRio
             {
                 return;
             }
+            // The header and the empty area have row index -1 and are no row to edit.
+            if (dgvKeydefs.HitTest(e.X, e.Y).RowIndex < 0)
+            {
+                return;
+            }
             int clickedColumnIndex = dgvKeydefs.HitTest(e.X, e.Y).ColumnIndex;
             if (clickedColumnIndex == (int)KEYDEF_DGVCOL.COL_KEYDEF)
             {
@@ -146,6 +151,9 @@ namespace ValvaRio
         }
         private void HotkeyAssignment_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // A close in edit mode skips Save and Cancel, which stop the capture timer.
+            joystickDefTimer.Stop();
+            joystickDefTimer.Dispose();
         }
         private void InitDataGridViews()
         {
@@ -180,7 +188,7 @@ namespace ValvaRio
                 assignKeys = false;
                 joystickDefTimer.Stop();
 
-                // The row last clicked is committed, not necessarily the selected cell.
+                // The row whose editing began is committed, not necessarily the selected cell.
                 GlobalHotkey hk = hotkeys[currentMouseOverRow];
                 // An empty binding is only unregistered here; the loop below stores it like every
                 // other row.
@@ -216,6 +224,8 @@ namespace ValvaRio
                     assignKeys = true;
                     bCancelKeyMod.Enabled = true;
                     bKeyAssign.Text = "Save";
+                    // Save commits this row, also when it was chosen with the keyboard.
+                    currentMouseOverRow = dgvKeydefs.SelectedCells[0].RowIndex;
 
                     // The binding is cleared and removed from the database as soon as editing
                     // starts. Save writes it back, and cancel resets the row.
@@ -320,15 +330,14 @@ namespace ValvaRio
             if (dgvKeydefs.SelectedCells != null && dgvKeydefs.SelectedCells.Count == 1)
             {
                 GlobalHotkey hk = hotkeys[dgvKeydefs.SelectedCells[0].RowIndex];
-                // Modifiers combine only with an earlier Shift. Shift then Ctrl gives
-                // MOD_CONTROL|MOD_SHIFT, while Ctrl then Shift leaves MOD_SHIFT alone and Alt then
-                // Ctrl leaves MOD_CONTROL.
+                // A modifier combines with one earlier modifier, so Ctrl then Shift gives
+                // MOD_CONTROL|MOD_SHIFT; after two modifiers it starts again on its own.
                 switch (e.KeyCode)
                 {
                     case Keys.ControlKey:
-                        if (hk.GetModifier() == (int)KeyModifier.MOD_SHIFT)
+                        if ((hk.GetModifier() & (hk.GetModifier() - 1)) == 0)
                         {
-                            hk.SetModifier((int)(KeyModifier.MOD_CONTROL | KeyModifier.MOD_SHIFT));
+                            hk.SetModifier(hk.GetModifier() | (int)KeyModifier.MOD_CONTROL);
                         }
                         else
                         {
@@ -339,9 +348,9 @@ namespace ValvaRio
                     // Alt arrives as KeyCode Keys.Menu.
                     case Keys.Menu:			// same as alt
                     case Keys.Alt:
-                        if (hk.GetModifier() == (int)KeyModifier.MOD_SHIFT)
+                        if ((hk.GetModifier() & (hk.GetModifier() - 1)) == 0)
                         {
-                            hk.SetModifier((int)(KeyModifier.MOD_ALT | KeyModifier.MOD_SHIFT));
+                            hk.SetModifier(hk.GetModifier() | (int)KeyModifier.MOD_ALT);
                         }
                         else
                         {
@@ -350,15 +359,22 @@ namespace ValvaRio
                         e.Handled = true;
                         break;
                     case Keys.ShiftKey:
-                        hk.SetModifier((int)KeyModifier.MOD_SHIFT);
+                        if ((hk.GetModifier() & (hk.GetModifier() - 1)) == 0)
+                        {
+                            hk.SetModifier(hk.GetModifier() | (int)KeyModifier.MOD_SHIFT);
+                        }
+                        else
+                        {
+                            hk.SetModifier((int)KeyModifier.MOD_SHIFT);
+                        }
                         e.Handled = true;
                         break;
                     // Only the left Windows key is a modifier. RWin falls through to default and
                     // becomes the main key.
                     case Keys.LWin:			// left windows key
-                        if (hk.GetModifier() == (int)KeyModifier.MOD_SHIFT)
+                        if ((hk.GetModifier() & (hk.GetModifier() - 1)) == 0)
                         {
-                            hk.SetModifier((int)(KeyModifier.MOD_WIN | KeyModifier.MOD_SHIFT));
+                            hk.SetModifier(hk.GetModifier() | (int)KeyModifier.MOD_WIN);
                         }
                         else
                         {
@@ -384,6 +400,9 @@ namespace ValvaRio
                 {
                     if (i != dgvKeydefs.SelectedCells[0].RowIndex && hotkeys[i].AssignmentEquals(hk))
                     {
+                        // Cleared like a row whose editing begins, which also unregisters it
+                        // while its key is still set, so the combination is free.
+                        hotkeys[i].Clear();
                         hotkeys[i].SetModifier(0);
                         hotkeys[i].SetKey(Keys.None);
                         hotkeys[i].SetJoystick(Guid.Empty, "", -1);

@@ -1599,9 +1599,9 @@ namespace ValvaRio
         }
 
         /// <summary>
-        /// Stops the aircraft data loop and removes the tow bar. After pushback clearance,
-        /// currentPush is kept so FPTimer can assign the flight plan; otherwise the push ends at
-        /// once.
+        /// Stops the aircraft data loop and removes the tow bar. After pushback clearance, with
+        /// both airports in the database, currentPush is kept so FPTimer can assign the flight
+        /// plan; otherwise the push ends at once.
         /// </summary>
         private void bRelease_Click(object sender, EventArgs e)
         {
@@ -1609,7 +1609,7 @@ namespace ValvaRio
             {
                 simconnect.RequestDataOnSimObject(DATA_REQUESTS.PUSH_DATA_LOOP, DEFINITIONS.AI_DATASTRUCT, currentPush.objectId, SIMCONNECT_PERIOD.NEVER, 0, 0, 0, 0);
                 ReleaseTowBar();
-                if (pushReleased)
+                if (pushReleased && aifp != null)
                 {
                     pushReleased = false;
                     aifp.writeIFRPlanToFile();

@@ -20,8 +20,8 @@ namespace ValvaRio
 
 		protected void ExectueNonQuery(String sql) 
 		{
-			var CREATE_QUERY = new SQLiteCommand(sql, m_dbConnection);
-			CREATE_QUERY.ExecuteNonQuery();
+			using (var CREATE_QUERY = new SQLiteCommand(sql, m_dbConnection))
+				CREATE_QUERY.ExecuteNonQuery();
 		}
 
 		/// <summary>
@@ -54,14 +54,14 @@ namespace ValvaRio
 		protected String getStringField(SQLiteDataReader reader, String fieldName)  {
 			object SQLValite = reader[fieldName];
 			if (SQLValite != null)
-				return SQLValite.ToString().Replace("''", "'");
+				return SQLValite.ToString();
 			return "";
 		}
 
 		protected String getStringField(SQLiteDataReader reader, int index)  {
 			object SQLValite = reader[index];
 			if (SQLValite != null)
-				return SQLValite.ToString().Replace("''", "'");
+				return SQLValite.ToString();
 			return "";
 		}
 

@@ -32,16 +32,19 @@ namespace ValvaRio.Database
 
 		public void AddAirport(AirportInformation airport)
 		{
-			var command = Command("INSERT OR REPLACE INTO airports (icao, latitude, longitude, altitude) VALUES (@icao, @latitude, @longitude, @altitude)", airport.icao);
-			command.Parameters.AddWithValue("@latitude", airport.latitude);
-			command.Parameters.AddWithValue("@longitude", airport.longitude);
-			command.Parameters.AddWithValue("@altitude", airport.altitude);
-			command.ExecuteNonQuery();
+			using (var command = Command("INSERT OR REPLACE INTO airports (icao, latitude, longitude, altitude) VALUES (@icao, @latitude, @longitude, @altitude)", airport.icao))
+			{
+				command.Parameters.AddWithValue("@latitude", airport.latitude);
+				command.Parameters.AddWithValue("@longitude", airport.longitude);
+				command.Parameters.AddWithValue("@altitude", airport.altitude);
+				command.ExecuteNonQuery();
+			}
 		}
 
 		public void DeleteAirport(string icao)
 		{
-			Command("DELETE FROM airports WHERE icao = @icao", icao).ExecuteNonQuery();
+			using (var command = Command("DELETE FROM airports WHERE icao = @icao", icao))
+				command.ExecuteNonQuery();
 		}
 
 		/// <summary>

@@ -44,6 +44,7 @@ namespace ValvaRio.Tests
             Assert.Equal(-0.4614, egll.longitude, 4);
             Assert.Equal(Math.Round(25 / 0.3048), egll.altitude);
             Assert.Equal(48.3538, Sim.Ui(() => db.GetAirport("EDDM")).latitude, 4);
+            Assert.Equal(50.0333, Sim.Ui(() => db.GetAirport("EDDF")).latitude, 4);
         }
 
         [Fact]

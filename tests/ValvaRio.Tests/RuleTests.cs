@@ -68,6 +68,14 @@ namespace ValvaRio.Tests
         }
 
         [Fact]
+        public void GeoCalc_IasBandCloneNameAndSamePosition()
+        {
+            Assert.Equal(100 / 1.155, GeoCalc.GetIasFromGsNew(100, 7500), 9);
+            Assert.Equal("DLH4TX", GeoCalc.FindPointAtDistanceFrom(new GeoLocation(50.06, 8.57) { Name = "DLH4TX" }, 90, 35, 0).Name);
+            Assert.Equal(0, GeoCalc.distanceFeet(50.06, 8.57, 50.06, 8.57));
+        }
+
+        [Fact]
         public void AircraftList_FilterBoundariesOverrideOrderAndDrop()
         {
             Sim.Objects[3]["AI TRAFFIC ETD"] = "120";
@@ -117,14 +125,24 @@ namespace ValvaRio.Tests
         }
 
         [Fact]
-        public void FlightPlan_FailedLoadIsRetriedElevenTimesThenDropped()
+        public void FlightPlan_UnknownAirportReleasesWithoutPlanFailedLoadIsRetriedElevenTimes()
         {
-            Sim.ToTowBar();
-            Sim.HookUp();
-            Sim.Set(2, "AI TRAFFIC STATE", "push back 2");
-            Sim.Until(() => Sim.List().Contains("CLEARED TO PUSH"), "clearance");
-            Sim.Press("D5");
-            Sim.Press("D5");
+            foreach (string destination in new[] { "ZZZZ", "EDDM" })
+            {
+                Sim.Objects[2]["AI TRAFFIC TOAIRPORT"] = destination;
+                Sim.WriteWorld();
+                Sim.ToTowBar();
+                Sim.HookUp();
+                Sim.Set(2, "AI TRAFFIC STATE", "push back 2");
+                Sim.Until(() => Sim.List().Contains("CLEARED TO PUSH"), "clearance");
+                Sim.Press("D5");
+                Sim.Press("D5");
+                if (destination == "EDDM")
+                    break;
+                Sim.Until(() => Sim.Get("currentPush") == null && Sim.List().StartsWith("Press key to select aircraft"), "release without plan");
+                Assert.Empty(Directory.GetFiles(Sim.ConfigDir, "*.pln"));
+                Sim.Reset();
+            }
             Sim.Until(() => Directory.GetFiles(Sim.ConfigDir, "*.pln").Length > 0, "flight plan file");
             string plan = Directory.GetFiles(Sim.ConfigDir, "*.pln").Single();
             File.Delete(plan);
@@ -148,6 +166,13 @@ namespace ValvaRio.Tests
             var dialog = Controls.Open();
             Action<Keys> key = k => Sim.Ui(() => { dialog.AssignKeyPress(null, new KeyEventArgs(k)); return 0; });
             Controls.Modify(dialog, 0);
+            key(Keys.D2);
+            Assert.Equal("None", Controls.Cell(dialog, 1));
+            Sim.Press("D1");
+            Sim.Press("D2");
+            Sim.Press("R");
+            Sim.Until(() => Sim.Output().Contains("OpenView Mirror Left") && (bool)Sim.Get("directionReversed"), "reverse gear");
+            Assert.Null(Sim.Get("currentPush"));
             key(Keys.ShiftKey | Keys.Shift);
             key(Keys.ControlKey | Keys.Control | Keys.Shift);
             key(Keys.F6 | Keys.Control | Keys.Shift);
@@ -157,7 +182,7 @@ namespace ValvaRio.Tests
             key(Keys.ControlKey | Keys.Control);
             key(Keys.ShiftKey | Keys.Shift | Keys.Control);
             key(Keys.F6 | Keys.Control | Keys.Shift);
-            Assert.Equal("SHIFT F6", Controls.Cell(dialog, 1));
+            Assert.Equal("SHIFT CTRL F6", Controls.Cell(dialog, 1));
             key(Keys.ShiftKey | Keys.Shift);
             key(Keys.ControlKey | Keys.Control);
             Assert.Equal("None", Controls.Cell(dialog, 0));
@@ -180,9 +205,51 @@ namespace ValvaRio.Tests
                 return 0;
             });
             Controls.Press(dialog, "bKeyAssign");
+            Sim.Ui(() => Controls.Grid(dialog).CurrentCell = Controls.Grid(dialog)[(int)KEYDEF_DGVCOL.COL_KEYDEF, 2]);
+            Controls.Press(dialog, "bKeyAssign");
+            key(Keys.F9);
+            Controls.Press(dialog, "bKeyAssign");
+            Assert.False(Sim.Ui(() => new GlobalHotkey((HOTKEY_ACTION)99, "", 0, Keys.F9, 0, Guid.Empty, "", -1, -1, -1, false, Sim.Main).Register()));
+            Sim.Ui(() =>
+            {
+                DataGridView grid = Controls.Grid(dialog);
+                System.Drawing.Rectangle cell = grid.GetCellDisplayRectangle((int)KEYDEF_DGVCOL.COL_KEYDEF, 0, false);
+                return typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Left, 1, cell.X + 5, cell.Y - 5, 0) });
+            });
+            Assert.False(dialog.assignKeys);
+            Controls.Modify(dialog, 5);
             Controls.Press(dialog, "bClose");
             Sim.Until(() => !Sim.Ui(() => dialog.Visible), "dialog closed");
-            Assert.Equal(new[] { "None", "SHIFT CTRL F6", "None", "D4 (Sim)", "D5" }, Sim.Ui(() => Sim.Main.hotkeys.Take(5).Select(h => h.Assigned).ToArray()));
+            Assert.False(((Timer)typeof(HotkeyAssignment).GetField("joystickDefTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Enabled);
+            Assert.Equal(new[] { "None", "SHIFT CTRL F6", "F9", "D4 (Sim)", "D5", "D6 (Sim)" }, Sim.Ui(() => Sim.Main.hotkeys.Take(6).Select(h => h.Assigned).ToArray()));
+        }
+
+        [Fact]
+        public void ControlsDialog_JoystickButtonHatAndKeyReplaceEachOtherAndTakeOverIsSaved()
+        {
+            var dialog = Controls.Open();
+            Controls.Modify(dialog, 0);
+            Sim.Joystick("0", -1);
+            Sim.Until(() => Controls.Cell(dialog, 0) == "Pad Button <0>", "button bound");
+            Sim.Joystick("", -1);
+            Controls.Press(dialog, "bKeyAssign");
+            Controls.Modify(dialog, 10);
+            Sim.Joystick("", 9000);
+            Sim.Until(() => Controls.Cell(dialog, 10) == "Pad POV <0> DIR <9000>", "hat bound");
+            Sim.Joystick("", -1);
+            Sim.Until(() => Sim.Ui(() => Sim.Main.allJoysticks[0].joyState.PointOfViewControllers[0]) == -1, "hat centred");
+            Sim.Ui(() => { dialog.AssignKeyPress(null, new KeyEventArgs(Keys.F10)); return 0; });
+            Assert.Equal("F10", Controls.Cell(dialog, 10));
+            Sim.Joystick("0", -1);
+            Sim.Until(() => Controls.Cell(dialog, 10) == "Pad Button <0>", "button bound");
+            Assert.Equal("None", Controls.Cell(dialog, 0));
+            Sim.Joystick("", 9000);
+            Sim.Until(() => Controls.Cell(dialog, 10) == "Pad POV <0> DIR <9000>", "hat replaces button");
+            Sim.Joystick("", -1);
+            Controls.Press(dialog, "bKeyAssign");
+            Controls.Press(dialog, "bClose");
+            Sim.Until(() => !Sim.Ui(() => dialog.Visible), "dialog closed");
+            Assert.Equal(new[] { "None", "Pad POV <0> DIR <9000>" }, Sim.Ui(() => new[] { Sim.Main.hotkeys[0].Assigned, Sim.Main.hotkeys[10].Assigned }));
         }
     }
 }

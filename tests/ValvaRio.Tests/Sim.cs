@@ -51,7 +51,7 @@ namespace ValvaRio.Tests
 
         /// <summary>
         /// Scenery: EDDF and EGLL in an active area, EDDM in an add-on package, LFPG in an inactive
-        /// area; EGLL appears twice, first without runways.
+        /// area; EGLL appears twice, first without runways, and EDDF twice, then without runways.
         /// </summary>
         public static void WriteInstallation()
         {
@@ -62,6 +62,7 @@ namespace ValvaRio.Tests
             Directory.CreateDirectory(Path.Combine(Root, "package", "airports", "scenery"));
             BglFile.Write(Path.Combine(Install, "Scenery", "World", "scenery", "a.bgl"),
                 new BglFile.Airport { Icao = "EDDF", Lat = 50.0333, Lon = 8.5706, AltMetres = 111, Runways = 4 },
+                new BglFile.Airport { Icao = "EDDF", Lat = 1, Lon = 1, AltMetres = 1, Runways = 0 },
                 new BglFile.Airport { Icao = "EGLL", Lat = 1, Lon = 1, AltMetres = 1, Runways = 0, Type = 0x003C });
             BglFile.Write(Path.Combine(Install, "Scenery", "World", "scenery", "b.bgl"),
                 new BglFile.Airport { Icao = "EGLL", Lat = 51.4775, Lon = -0.4614, AltMetres = 25, Runways = 2 });
