@@ -22,7 +22,8 @@ namespace ValvaRio.Database
 
 		public int GetNumberOfAirports()
 		{
-			return Convert.ToInt32(new SQLiteCommand("SELECT COUNT(*) FROM airports", m_dbConnection).ExecuteScalar());
+			using (var command = new SQLiteCommand("SELECT COUNT(*) FROM airports", m_dbConnection))
+				return Convert.ToInt32(command.ExecuteScalar());
 		}
 
 		public void ClearDatabase()
@@ -52,7 +53,8 @@ namespace ValvaRio.Database
 		/// </summary>
 		public AirportInformation GetAirport(string icao)
 		{
-			using (SQLiteDataReader reader = Command("SELECT * FROM airports WHERE icao = @icao", icao).ExecuteReader())
+			using (var command = Command("SELECT * FROM airports WHERE icao = @icao", icao))
+			using (SQLiteDataReader reader = command.ExecuteReader())
 			{
 				if (!reader.Read())
 					return null;
