@@ -18,10 +18,10 @@ namespace ValvaRio
 			m_dbConnection = dbConnection;
 		}
 
-		protected void ExectueNonQuery(String sql) 
+		protected void ExecuteNonQuery(String sql) 
 		{
-			using (var CREATE_QUERY = new SQLiteCommand(sql, m_dbConnection))
-				CREATE_QUERY.ExecuteNonQuery();
+			using (var command = new SQLiteCommand(sql, m_dbConnection))
+				command.ExecuteNonQuery();
 		}
 
 		/// <summary>
@@ -30,14 +30,12 @@ namespace ValvaRio
 		/// </summary>
 		public void BeginTransaction()
 		{
-			String SQL_QUERY = "BEGIN TRANSACTION";
-			ExectueNonQuery(SQL_QUERY);
+			ExecuteNonQuery("BEGIN TRANSACTION");
 		}
 
 		public void CommitTransaction()
 		{
-			String SQL_QUERY = "COMMIT";
-			ExectueNonQuery(SQL_QUERY);
+			ExecuteNonQuery("COMMIT");
 		}
 
 
@@ -52,24 +50,24 @@ namespace ValvaRio
 		}
 
 		protected String getStringField(SQLiteDataReader reader, String fieldName)  {
-			object SQLValite = reader[fieldName];
-			if (SQLValite != null)
-				return SQLValite.ToString();
+			object value = reader[fieldName];
+			if (value != null)
+				return value.ToString();
 			return "";
 		}
 
 		protected String getStringField(SQLiteDataReader reader, int index)  {
-			object SQLValite = reader[index];
-			if (SQLValite != null)
-				return SQLValite.ToString();
+			object value = reader[index];
+			if (value != null)
+				return value.ToString();
 			return "";
 		}
 
 
 		protected int getIntField(SQLiteDataReader reader, String fieldName)  {
-			object SQLValite = reader[fieldName];
-			if (SQLValite != null && SQLValite.ToString().Length > 0){
-				return int.Parse(SQLValite.ToString());
+			object value = reader[fieldName];
+			if (value != null && value.ToString().Length > 0){
+				return int.Parse(value.ToString());
 			}
 			return 0;
 		}
@@ -78,14 +76,14 @@ namespace ValvaRio
 		/// An empty or unparseable value yields 0 instead of throwing.
 		/// </summary>
 		protected double getDoubleField(SQLiteDataReader reader, String fieldName)  {
-			object SQLValite = reader[fieldName];
-			if (SQLValite != null && SQLValite.ToString().Length > 0){
+			object value = reader[fieldName];
+			if (value != null && value.ToString().Length > 0){
 				try{
-					return double.Parse(SQLValite.ToString());
+					return double.Parse(value.ToString());
 				}catch{
 				}
 			}
-			return (double)0;
+			return 0;
 		}
 
 		/// <summary>
@@ -93,9 +91,9 @@ namespace ValvaRio
 		/// </summary>
 		protected DateTime getDateTimeField(SQLiteDataReader reader,  String fieldName)  {
 			try  {
-				object SQLValite = reader[fieldName];
-				if (SQLValite != null && SQLValite.ToString().Length > 0){
-					return DateTime.Parse(SQLValite.ToString());
+				object value = reader[fieldName];
+				if (value != null && value.ToString().Length > 0){
+					return DateTime.Parse(value.ToString());
 				}
 			}catch  {
 			}

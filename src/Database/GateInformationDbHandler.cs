@@ -10,7 +10,7 @@ namespace ValvaRio.Database
 	{
 		public GateInformationDbHandler(SQLiteConnection dbConnection) : base(dbConnection)
 		{
-			ExectueNonQuery("CREATE TABLE IF NOT EXISTS airports (icao TEXT PRIMARY KEY, latitude REAL, longitude REAL, altitude REAL)");
+			ExecuteNonQuery("CREATE TABLE IF NOT EXISTS airports (icao TEXT PRIMARY KEY, latitude REAL, longitude REAL, altitude REAL)");
 		}
 
 		private SQLiteCommand Command(String sql, string icao)
@@ -28,7 +28,7 @@ namespace ValvaRio.Database
 
 		public void ClearDatabase()
 		{
-			ExectueNonQuery("DELETE FROM airports");
+			ExecuteNonQuery("DELETE FROM airports");
 		}
 
 		public void AddAirport(AirportInformation airport)
