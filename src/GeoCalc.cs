@@ -4,18 +4,18 @@ namespace ValvaRio
     class GeoCalc
     {
         /// <summary>
-        /// Despite the parameter name, the distance is taken in nautical miles, since it is divided
-        /// by an Earth radius in nautical miles.
+        /// The distance is in nautical miles, since it is divided by the Earth radius in nautical
+        /// miles.
         /// </summary>
-        public static GeoLocation FindPointAtDistanceFrom(GeoLocation startPoint, double initialBearingDegrees, double distanceMiles)
+        public static GeoLocation FindPointAtDistanceFrom(GeoLocation startPoint, double initialBearingDegrees, double distanceNm)
         {
             double initialBearingRadians = DegreesToRadians(initialBearingDegrees);
             // Converts the distance into an angle on the sphere by dividing by 3440, the Earth
             // radius in nautical miles, so the result is in radians; 34.4 nm gives 0.01 rad.
-            const double DistanceConstant = 3440;
-            double distanceNm = distanceMiles / DistanceConstant;
-            double sinc = Math.Sin(distanceNm);
-            double cosc = Math.Cos(distanceNm);
+            const double EarthRadiusNm = 3440;
+            double angularDistance = distanceNm / EarthRadiusNm;
+            double sinc = Math.Sin(angularDistance);
+            double cosc = Math.Cos(angularDistance);
 
             double lat1 = DegreesToRadians(startPoint.Latitude);
             double lon1 = DegreesToRadians(startPoint.Longitude);
