@@ -192,27 +192,27 @@ namespace ValvaRio
                 // modifiers, show the key with no modifier.
                 switch (this.modifier)
                 {
-                    case 0:
+                    case HotkeyConstants.NOMOD:
                         mod = ""; break;
-                    case 2:
+                    case HotkeyConstants.CTRL:
                         mod = "CTRL "; break;
-                    case 1:
+                    case HotkeyConstants.ALT:
                         mod = "ALT "; break;
-                    case 4:
+                    case HotkeyConstants.SHIFT:
                         mod = "SHIFT "; break;
-                    case 8:
+                    case HotkeyConstants.WIN:
                         mod = "WIN "; break;
-                    case 6:
+                    case HotkeyConstants.SHIFT | HotkeyConstants.CTRL:
                         mod = "SHIFT CTRL "; break;
-                    case 5:
+                    case HotkeyConstants.SHIFT | HotkeyConstants.ALT:
                         mod = "SHIFT ALT "; break;
-                    case 12:
+                    case HotkeyConstants.SHIFT | HotkeyConstants.WIN:
                         mod = "SHIFT WIN "; break;
-                    case 3:
+                    case HotkeyConstants.CTRL | HotkeyConstants.ALT:
                         mod = "CTRL ALT "; break;
-                    case 9:
+                    case HotkeyConstants.ALT | HotkeyConstants.WIN:
                         mod = "ALT WIN "; break;
-                    case 10:
+                    case HotkeyConstants.CTRL | HotkeyConstants.WIN:
                         mod = "CTRL WIN "; break;
                     default:
                         break;
@@ -252,10 +252,10 @@ namespace ValvaRio
                     simconnect.MapClientEventToSimEvent(attachedEvent, "");
                     // The input definition string must use SimConnect key names, as built by
                     // getSzInputDefinition.
-                    simconnect.MapInputEventToClientEvent(MainDialog.INPUT_GROUPS.HOTKEY_GROUP, this.getSzInputDefinition(), attachedEvent, (uint)1, MainDialog.INPUT_EVENTS.NOOP, (uint)1, true);
+                    simconnect.MapInputEventToClientEvent(MainDialog.INPUT_GROUPS.HOTKEY_GROUP, this.getSzInputDefinition(), attachedEvent, 1, MainDialog.INPUT_EVENTS.NOOP, 1, true);
                     simconnect.AddClientEventToNotificationGroup(MainDialog.INPUT_GROUPS.HOTKEY_GROUP, attachedEvent, true);
-                    simconnect.SetInputGroupState(MainDialog.INPUT_GROUPS.HOTKEY_GROUP, (uint)1);
-                    simconnect.SetInputGroupPriority(MainDialog.INPUT_GROUPS.HOTKEY_GROUP, (uint)SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST_MASKABLE);
+                    simconnect.SetInputGroupState(MainDialog.INPUT_GROUPS.HOTKEY_GROUP, SimConnect.SIMCONNECT_STATE_ON);
+                    simconnect.SetInputGroupPriority(MainDialog.INPUT_GROUPS.HOTKEY_GROUP, SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST_MASKABLE);
                     return true;
                 }
 
@@ -301,25 +301,25 @@ namespace ValvaRio
             string rval = "";
             switch (this.modifier)
             {
-                case 0x0001:
+                case HotkeyConstants.ALT:
                     rval += "Alt"; break;
-                case 0x0002:
+                case HotkeyConstants.CTRL:
                     rval += "Ctrl"; break;
-                case 0x0003:
+                case HotkeyConstants.ALT | HotkeyConstants.CTRL:
                     rval += "Alt+Ctrl"; break;
-                case 0x0004:
+                case HotkeyConstants.SHIFT:
                     rval += "Shift"; break;
-                case 0x0005:
+                case HotkeyConstants.ALT | HotkeyConstants.SHIFT:
                     rval += "Alt+Shift"; break;
-                case 0x0006:
+                case HotkeyConstants.CTRL | HotkeyConstants.SHIFT:
                     rval += "Ctrl+Shift"; break;
-                case 0x0008:
+                case HotkeyConstants.WIN:
                     rval += "VK_LWIN"; break;
-                case 0x0009:
+                case HotkeyConstants.ALT | HotkeyConstants.WIN:
                     rval += "Alt+VK_LWIN"; break;
-                case 0x000A:
+                case HotkeyConstants.CTRL | HotkeyConstants.WIN:
                     rval += "Ctrl+VK_LWIN"; break;
-                case 0x000C:
+                case HotkeyConstants.SHIFT | HotkeyConstants.WIN:
                     rval += "Shift+VK_LWIN"; break;
                 default:
                     break;
@@ -328,32 +328,32 @@ namespace ValvaRio
             String str;
             str = converter.ConvertToString((Keys)this.key);
             // Keys whose KeysConverter names SimConnect would not accept are renamed.
-            switch (this.key)
+            switch ((Keys)this.key)
             {
-                case 0x0D: str = "Enter"; break;
-                case 0x08: str = "Backspace"; break;
-                case 0x09: str = "Tab"; break;
-                case 0x20: str = "Space"; break;
-                case 0x60: str = "VK_NUMPAD0"; break;
-                case 0x61: str = "VK_NUMPAD1"; break;
-                case 0x62: str = "VK_NUMPAD2"; break;
-                case 0x63: str = "VK_NUMPAD3"; break;
-                case 0x64: str = "VK_NUMPAD4"; break;
-                case 0x65: str = "VK_NUMPAD5"; break;
-                case 0x66: str = "VK_NUMPAD6"; break;
-                case 0x67: str = "VK_NUMPAD7"; break;
-                case 0x68: str = "VK_NUMPAD8"; break;
-                case 0x69: str = "VK_NUMPAD9"; break;
-                case 188: str = "VK_COMMA"; break;
-                case 190: str = "VK_PERIOD"; break;
-                case 189: str = "VK_MINUS"; break;
-                case 187: str = "VK_PLUS"; break;
-                case 226: str = "VK_BACKSLASH"; break;
-                case 107: str = "VK_ADD"; break;
-                case 109: str = "VK_SUBTRACT"; break;
-                case 111: str = "VK_DIVIDE"; break;
-                case 106: str = "VK_MULTIPLY"; break;
-                case 108: str = "VK_SEPARATOR"; break;
+                case Keys.Enter: str = "Enter"; break;
+                case Keys.Back: str = "Backspace"; break;
+                case Keys.Tab: str = "Tab"; break;
+                case Keys.Space: str = "Space"; break;
+                case Keys.NumPad0: str = "VK_NUMPAD0"; break;
+                case Keys.NumPad1: str = "VK_NUMPAD1"; break;
+                case Keys.NumPad2: str = "VK_NUMPAD2"; break;
+                case Keys.NumPad3: str = "VK_NUMPAD3"; break;
+                case Keys.NumPad4: str = "VK_NUMPAD4"; break;
+                case Keys.NumPad5: str = "VK_NUMPAD5"; break;
+                case Keys.NumPad6: str = "VK_NUMPAD6"; break;
+                case Keys.NumPad7: str = "VK_NUMPAD7"; break;
+                case Keys.NumPad8: str = "VK_NUMPAD8"; break;
+                case Keys.NumPad9: str = "VK_NUMPAD9"; break;
+                case Keys.Oemcomma: str = "VK_COMMA"; break;
+                case Keys.OemPeriod: str = "VK_PERIOD"; break;
+                case Keys.OemMinus: str = "VK_MINUS"; break;
+                case Keys.Oemplus: str = "VK_PLUS"; break;
+                case Keys.OemBackslash: str = "VK_BACKSLASH"; break;
+                case Keys.Add: str = "VK_ADD"; break;
+                case Keys.Subtract: str = "VK_SUBTRACT"; break;
+                case Keys.Divide: str = "VK_DIVIDE"; break;
+                case Keys.Multiply: str = "VK_MULTIPLY"; break;
+                case Keys.Separator: str = "VK_SEPARATOR"; break;
                 default:
                     break;
             }
@@ -369,11 +369,11 @@ namespace ValvaRio
         public bool IsPressed(int lParam)
         {
             // WM_HOTKEY lParam holds the modifiers in the low word and the virtual key in the high
-            // word; m and k are named the other way round, and the comparison matches that.
-            int m = (int)((lParam >> 16) & 0xFFFF);
-            int k = (int)(lParam & 0xFFFF);
+            // word.
+            int key = (lParam >> 16) & 0xFFFF;
+            int modifier = lParam & 0xFFFF;
 
-            if (m == this.key && k == this.modifier)
+            if (key == this.key && modifier == this.modifier)
             {
                 return true;
             }
