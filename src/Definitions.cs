@@ -175,17 +175,17 @@ namespace ValvaRio
 			if( hotkeyConfigs.globalHotkeys == null ) {
 				hotkeyConfigs.globalHotkeys = new AircraftHotkeys();
 				hotkeyConfigs.globalHotkeys.hotkeys = new List<HotkeyConfig>();
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_1, "Softkey 1", 0, Keys.D1, 0, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_2, "Softkey 2", 0, Keys.D2, 0, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_3, "Softkey 3", 0, Keys.D3, 0, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_4, "Softkey 4", 0, Keys.D4, 0, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_5, "Softkey 5", 0, Keys.D5, 16384, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_6, "Softkey 6", 0, Keys.D6, 16384, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_7, "Softkey 7", 0, Keys.D7, 16384, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_8, "Softkey 8", 0, Keys.D8, 16384, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_9, "Softkey 9", 0, Keys.D9, 16384, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_0, "Softkey 0", 0, Keys.D0, 16384, Guid.Empty, "", -1, -1, -1, true));
-				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.REVERSE_GEAR, "Reverse gear", 0, Keys.R, 16384, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_1, "Softkey 1", HotkeyConstants.NOMOD, Keys.D1, HotkeyConstants.REPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_2, "Softkey 2", HotkeyConstants.NOMOD, Keys.D2, HotkeyConstants.REPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_3, "Softkey 3", HotkeyConstants.NOMOD, Keys.D3, HotkeyConstants.REPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_4, "Softkey 4", HotkeyConstants.NOMOD, Keys.D4, HotkeyConstants.REPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_5, "Softkey 5", HotkeyConstants.NOMOD, Keys.D5, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_6, "Softkey 6", HotkeyConstants.NOMOD, Keys.D6, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_7, "Softkey 7", HotkeyConstants.NOMOD, Keys.D7, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_8, "Softkey 8", HotkeyConstants.NOMOD, Keys.D8, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_9, "Softkey 9", HotkeyConstants.NOMOD, Keys.D9, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.SOFTKEY_0, "Softkey 0", HotkeyConstants.NOMOD, Keys.D0, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+				hotkeyConfigs.globalHotkeys.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.REVERSE_GEAR, "Reverse gear", HotkeyConstants.NOMOD, Keys.R, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
 			}
 		}
 
