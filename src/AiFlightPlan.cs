@@ -116,12 +116,12 @@ namespace ValvaRio
 				latS = "S";
 			}
 
-			double d = Math.Truncate(lat);
-			double e = 60 * (lat - d);
-			double f = Math.Truncate(e);
-			double g = Math.Truncate(60 * (e - f));
+			double degrees = Math.Truncate(lat);
+			double minutes = 60 * (lat - degrees);
+			double wholeMinutes = Math.Truncate(minutes);
+			double seconds = Math.Truncate(60 * (minutes - wholeMinutes));
 
-			latS += d +"° "+f+"' "+g+"\"";
+			latS += degrees +"° "+wholeMinutes+"' "+seconds+"\"";
 
 
 			if (lon >= 0){
@@ -131,12 +131,12 @@ namespace ValvaRio
 				lonS = "W";
 			}
 
-			d = Math.Truncate(lon);
-			e = 60 * (lon - d);
-			f = Math.Truncate(e);
-			g = Math.Truncate(60 * (e - f));
+			degrees = Math.Truncate(lon);
+			minutes = 60 * (lon - degrees);
+			wholeMinutes = Math.Truncate(minutes);
+			seconds = Math.Truncate(60 * (minutes - wholeMinutes));
 
-			lonS += d +"° "+f+"' "+g+"\"";
+			lonS += degrees +"° "+wholeMinutes+"' "+seconds+"\"";
 
 			altS = ""+Math.Truncate(alt);
 
