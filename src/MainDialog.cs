@@ -135,7 +135,7 @@ namespace ValvaRio
 
         private DirectInput directInput;
         public Timer joystickTimer;
-        bool jostickActionInProgress = false;
+        bool joystickActionInProgress = false;
 #endregion        
         public enum INPUT_GROUPS
         {
@@ -304,7 +304,7 @@ namespace ValvaRio
             if (FpTimeout > 15)
             {
                 FPTimer.Stop();
-                simconnect.AISetAircraftFlightPlan((UInt32)currentPush.objectId, (string)aifp.flightPlanFile, DATA_REQUESTS.SET_FLIGHTPLAN);
+                simconnect.AISetAircraftFlightPlan(currentPush.objectId, aifp.flightPlanFile, DATA_REQUESTS.SET_FLIGHTPLAN);
                 errFp = aifp;
                 errFp.objectId = currentPush.objectId;
                 aifp = null;
@@ -637,7 +637,7 @@ namespace ValvaRio
             if(data.dwException == (uint)LockheedMartin.Prepar3D.SimConnect.SIMCONNECT_EXCEPTION.LOAD_FLIGHTPLAN_FAILED &&
                 errFp != null)
             {
-                simconnect.AISetAircraftFlightPlan(errFp.objectId, (string)errFp.flightPlanFile, DATA_REQUESTS.SET_FLIGHTPLAN);
+                simconnect.AISetAircraftFlightPlan(errFp.objectId, errFp.flightPlanFile, DATA_REQUESTS.SET_FLIGHTPLAN);
                 errFp.errorcount++;
                 if(errFp.errorcount > 10)
                 {
@@ -715,7 +715,7 @@ namespace ValvaRio
                             {
                                 // rnd.Next(20) / 10 is integer division, giving 0 or 1. At 5 ft/s
                                 // the vertical bump is 0 or 1 plus 0.2 ft/s.
-                                userVelocityY.velocity = 1 * ((rnd.Next(20) / 10) + 2 * Math.Abs(userData.velocityZ) / 50);
+                                userVelocityY.velocity = (rnd.Next(20) / 10) + 2 * Math.Abs(userData.velocityZ) / 50;
                                 simconnect.SetDataOnSimObject(DEFINITIONS.SET_Y_VELOCITY, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_DATA_SET_FLAG.DEFAULT, userVelocityY);
                             }
                         }
@@ -744,7 +744,7 @@ namespace ValvaRio
                                 pusaList = availablePushes.Values.ToList<PushedAircraft>();
                                 pusaList.Sort();
 
-                                if (SelectionWindowOpen && ((int)pusaList.Count) > 0)
+                                if (SelectionWindowOpen && pusaList.Count > 0)
                                 {
                                     txtDisplay = "Press key to select aircraft\n";
                                     int i = 1;
@@ -1044,7 +1044,7 @@ namespace ValvaRio
                             // The hitch sits userPbOffsetZ ahead of the tug reference, so tug yaw
                             // moves it sideways. This term adds or removes that share of push
                             // depending on which side the bar is on.
-                            double vZpushRot = 1 * userPbOffsetZ * Math.Sin(userData.yRotation / 2);
+                            double vZpushRot = userPbOffsetZ * Math.Sin(userData.yRotation / 2);
                             if (towBarAngleRad < 0)
                                 vZpush = vZpush - vZpushRot;
                             else
@@ -1214,7 +1214,7 @@ namespace ValvaRio
                 int key = System.Convert.ToInt32(recEvent.uEventID) - (int)INPUT_EVENTS.NOOP;// MENU_EVENTS.MENU_X base
                 // While the selection list is open, SELECT_ITEM_1 and SELECT_ITEM_2 are consumed
                 // here and never reach the warp choice below.
-                if (SelectionWindowOpen && key > 0 && key <= 10 && SelectionWindowOpen)
+                if (SelectionWindowOpen && key > 0 && key <= 10)
                 {
                     opState = OP_STATE.ATTACH_TOWBAR;// player selects aircraft to push
                     currentPush = pusaList[key - 1];
@@ -1499,7 +1499,7 @@ namespace ValvaRio
             // |velocityZ| / 1000 rad.
             if (Math.Abs(headingDiff) < 0.0017)
             {
-                zRot = Math.Abs((double)userData.velocityZ / 1000);
+                zRot = Math.Abs(userData.velocityZ / 1000);
                 if (tugTowBarAngle > 0)
                 {
                     tugTowBarAngle = tugTowBarAngle - zRot;
@@ -1514,12 +1514,12 @@ namespace ValvaRio
             if (tugTowBarAngle < -1.5)
                 tugTowBarAngle = -1.5;
             SIMCONNECT_DATA_XYZ offsetTo;
-            double pbOffsetZ = 12.82;
+            double towBarLength = 12.82;
             // The bar end is placed on a 12.82 ft arm. Example: at 0.5 rad, x ≈ -6.15 ft and z ≈
             // userPbOffsetZ + 11.25 ft.
-            offsetTo.x = (pbOffsetZ * Math.Sin(-tugTowBarAngle)) * Definitions.FeetInMeters;
+            offsetTo.x = (towBarLength * Math.Sin(-tugTowBarAngle)) * Definitions.FeetInMeters;
             offsetTo.y = userPbOffsetY * Definitions.FeetInMeters;
-            offsetTo.z = (userPbOffsetZ + pbOffsetZ * Math.Cos(tugTowBarAngle)) * Definitions.FeetInMeters;
+            offsetTo.z = (userPbOffsetZ + towBarLength * Math.Cos(tugTowBarAngle)) * Definitions.FeetInMeters;
             SIMCONNECT_DATA_PBH anglesTo;
             anglesTo.Pitch = 0;
             anglesTo.Bank = 0;
@@ -1721,7 +1721,7 @@ namespace ValvaRio
                                             cnt++;
                                             // The transaction is committed every 498 airports,
                                             // with a status line each time.
-                                            if (cnt >= 1 * 498)
+                                            if (cnt >= 498)
                                             {
                                                 cnt = 0;
                                                 profile.gateinfo.CommitTransaction();
@@ -1936,10 +1936,10 @@ namespace ValvaRio
                         if (aj.ghk.Repeat() || aj.activeButton != button)
                         {
                             aj.activeButton = button;
-                            if (!jostickActionInProgress)
+                            if (!joystickActionInProgress)
                             {
                                 if (!aj.ghk.Repeat()) //if its a single key, dont repeat while button is pressed
-                                    jostickActionInProgress = true;
+                                    joystickActionInProgress = true;
                                 // call action
                                 CallKeyAction(aj.ghk.hkaction);
                             }
@@ -1951,7 +1951,7 @@ namespace ValvaRio
                         if (aj.activeButton == button)
                         {
                             aj.activeButton = -1;
-                            jostickActionInProgress = false;
+                            joystickActionInProgress = false;
                             return;
                         }
                     }
@@ -1964,10 +1964,10 @@ namespace ValvaRio
                         if (aj.ghk.Repeat() || aj.activeButton != aj.ghk.GetJoystickPovDirection())
                         {
                             aj.activeButton = aj.ghk.GetJoystickPovDirection();
-                            if (!jostickActionInProgress)
+                            if (!joystickActionInProgress)
                             {
                                 if (!aj.ghk.Repeat()) //if its a single key, dont repeat while button is pressed
-                                    jostickActionInProgress = true;
+                                    joystickActionInProgress = true;
                                 // call action
                                 CallKeyAction(aj.ghk.hkaction);
                             }
@@ -1979,7 +1979,7 @@ namespace ValvaRio
                         if (aj.activeButton == aj.ghk.GetJoystickPovDirection())
                         {
                             aj.activeButton = -1;
-                            jostickActionInProgress = false;
+                            joystickActionInProgress = false;
                             return;
                         }
                     }
@@ -2043,7 +2043,7 @@ namespace ValvaRio
         /// </summary>
         public void UpdateHotkey(GlobalHotkey hks)
         {
-            HotkeyConfig existing = hks.GetConfig();
+            HotkeyConfig config = hks.GetConfig();
             // Save puts back the hotkey that Modify took out of the list.
             if (!hotkeys.Contains(hks))
                 hotkeys.Add(hks);
@@ -2053,9 +2053,9 @@ namespace ValvaRio
                 {
                     for (int i = 0; i < profile.hotkeyConfigs.globalHotkeys.hotkeys.Count; i++)
                     {
-                        if (profile.hotkeyConfigs.globalHotkeys.hotkeys[i].action.Equals(existing.action))
+                        if (profile.hotkeyConfigs.globalHotkeys.hotkeys[i].action.Equals(config.action))
                         {
-                            profile.hotkeyConfigs.globalHotkeys.hotkeys[i] = existing;
+                            profile.hotkeyConfigs.globalHotkeys.hotkeys[i] = config;
                             break;
                         }
                     }
@@ -2274,9 +2274,7 @@ namespace ValvaRio
         /// <summary>
         /// Field order, types and string sizes must match the AddToDataDefinition calls for
         /// AI_DATASTRUCT one for one, because the reply is copied into this struct in sequence with
-        /// Pack = 1. "RUDDER DEFLECTION PCT" lands in steeringAngle and "WATER RUDDER HANDLE
-        /// POSITION" lands in waterRudderHandlePosition, so renaming a field here does not change
-        /// what the sim sends.
+        /// Pack = 1; renaming a field here does not change what the sim sends.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
         public struct aiDataStruct
@@ -2296,7 +2294,7 @@ namespace ValvaRio
             public double staticCgToGround;
             public double staticPitch;
             public double totalWeight;
-            public double steeringAngle;
+            public double rudderDeflectionPct;
             public double waterRudderHandlePosition;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
             public String atcId;
