@@ -294,9 +294,9 @@ namespace ValvaRio
             #endregion
         }
         /// <summary>
-        /// On the 16th one-second tick, the plan written in bRelease_Click is assigned and the push
-        /// is cleared. errFp keeps the plan so a LOAD_FLIGHTPLAN_FAILED exception can retry it.
-        /// Until then currentPush stays set and the AI scan ignores new candidates.
+        /// On the 16th one-second tick, the plan written in bRelease_Click is assigned, the push
+        /// is cleared and the aircraft list opens. errFp keeps the plan so a LOAD_FLIGHTPLAN_FAILED
+        /// exception can retry it. Until then currentPush stays set and the AI scan ignores new candidates.
         /// </summary>
         private void FPTimer_Tick(object sender, EventArgs e)
         {
@@ -309,6 +309,7 @@ namespace ValvaRio
                 errFp.objectId = currentPush.objectId;
                 aifp = null;
                 currentPush = null;
+                SelectionWindowOpen = true;
             }
         }
         private void SetButtons(bool enabled)
@@ -1601,11 +1602,12 @@ namespace ValvaRio
         /// <summary>
         /// Stops the aircraft data loop and removes the tow bar. After pushback clearance, with
         /// both airports in the database, currentPush is kept so FPTimer can assign the flight
-        /// plan; otherwise the push ends at once.
+        /// plan, and the aircraft list opens only then; otherwise the push ends at once. While
+        /// FPTimer runs, a release leaves the push and its plan alone.
         /// </summary>
         private void bRelease_Click(object sender, EventArgs e)
         {
-            if (currentPush != null)
+            if (currentPush != null && !FPTimer.Enabled)
             {
                 simconnect.RequestDataOnSimObject(DATA_REQUESTS.PUSH_DATA_LOOP, DEFINITIONS.AI_DATASTRUCT, currentPush.objectId, SIMCONNECT_PERIOD.NEVER, 0, 0, 0, 0);
                 ReleaseTowBar();
@@ -1624,7 +1626,7 @@ namespace ValvaRio
             }
             aircraftAngle = 0;
             towBarAngle = 0;
-            SelectionWindowOpen = true;
+            SelectionWindowOpen = !FPTimer.Enabled;
             opState = OP_STATE.SELECT_AIRCRAFT;
         }
         private void CreateTowBarSound(string effect)

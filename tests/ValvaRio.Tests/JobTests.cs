@@ -158,7 +158,9 @@ namespace ValvaRio.Tests
             Assert.Contains("<DepartureLLA>N50° 1' 59\",E8° 34' 14\",+000364.00</DepartureLLA>", plan);
             Assert.Contains("<DestinationID>EDDM</DestinationID>", plan);
             Assert.Contains("AIRemoveObject " + bar, Sim.Output());
+            Sim.Press("D2");
             Sim.Until(() => Sim.Output().Contains("AISetAircraftFlightPlan 2 " + Directory.GetFiles(Sim.ConfigDir, "*.pln")[0] + " accepted"), "flight plan assigned", 40);
+            Assert.DoesNotContain("AISetAircraftFlightPlan 3", Sim.Output());
         }
 
         [Fact]
